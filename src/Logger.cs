@@ -8,6 +8,8 @@ namespace CBLWinService
     public class Logger
     {
         private string mLogFile;
+        // The service's two threads and the executors write the same file: one entry at a time.
+        private static readonly object mLock = new object();
 
         public Logger(string aFile)
         {
@@ -20,26 +22,29 @@ namespace CBLWinService
         /// </summary>
         public void Write(string aMsg)
         {
-            FileStream lStream = null;
-            StreamWriter lWriter = null;
-            try
+            lock (mLock)
             {
-                lStream = new FileStream(mLogFile, FileMode.Append, FileAccess.Write);
-                lWriter = new StreamWriter(lStream);
-                // The timestamp uses the local time and the current culture's format.
-                lWriter.Write(DateTime.Now.ToString());
-                lWriter.Write("    ");
-                lWriter.Write(aMsg);
-                lWriter.Write(lWriter.NewLine);
-            } // try
-            finally
-            {
-                // Closing the writer flushes the text before the stream is closed.
-                if (lWriter != null)
-                    lWriter.Close();
-                if (lStream != null)
-                    lStream.Close();
-            } // finally
+                FileStream lStream = null;
+                StreamWriter lWriter = null;
+                try
+                {
+                    lStream = new FileStream(mLogFile, FileMode.Append, FileAccess.Write);
+                    lWriter = new StreamWriter(lStream);
+                    // The timestamp uses the local time and the current culture's format.
+                    lWriter.Write(DateTime.Now.ToString());
+                    lWriter.Write("    ");
+                    lWriter.Write(aMsg);
+                    lWriter.Write(lWriter.NewLine);
+                } // try
+                finally
+                {
+                    // Closing the writer flushes the text before the stream is closed.
+                    if (lWriter != null)
+                        lWriter.Close();
+                    if (lStream != null)
+                        lStream.Close();
+                } // finally
+            }
         }
     }
 }
