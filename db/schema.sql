@@ -30,3 +30,82 @@ INSERT INTO fi_parameter (code, ivalue, svalue) VALUES
 
 CREATE FUNCTION rm_factimport_pkg.GetFIParameters() RETURNS SETOF fi_parameter
   LANGUAGE sql AS $$ SELECT * FROM fi_parameter $$;
+
+-- Approval: an import (of a document, by a user) and its items, each with the subscriber as imported.
+-- An item waits until SaveApprovedItem has stored its outcome and what the registry gave (cbl_*).
+CREATE SCHEMA rm_user_pkg;
+
+CREATE TABLE rm_user (
+  iduser integer PRIMARY KEY,
+  email  varchar(200)
+);
+
+CREATE TABLE factimport (
+  idfactimport    integer PRIMARY KEY,
+  iddocument      integer NOT NULL,
+  idusercreatedby integer NOT NULL REFERENCES rm_user
+);
+
+CREATE TABLE factimportitem (
+  idfactimportitem   integer PRIMARY KEY,
+  idfactimport       integer NOT NULL REFERENCES factimport,
+  iddocumentitem     integer NOT NULL,
+  priority           integer NOT NULL DEFAULT 0,
+  subscriberident    varchar(50),
+  subscribername     varchar(200),
+  cbl_subscriberident   varchar(50),
+  cbl_subscribername    varchar(200),
+  cbl_subscriberaddress varchar(400),
+  approvedsuccess    char(1),
+  approved           char(1),
+  cblrequestxml      text,
+  cblresponsexml     text,
+  message            varchar(4000),
+  messagedate        timestamp,
+  dateapproved       timestamp
+);
+
+CREATE FUNCTION rm_factimport_pkg.GetNextItemForApproval()
+  RETURNS TABLE (idfactimport integer, idfactimportitem integer, iddocument integer,
+                 iddocumentitem integer, priority integer, subscriberident varchar)
+  LANGUAGE sql AS $$
+    SELECT f.idfactimport, i.idfactimportitem, f.iddocument, i.iddocumentitem, i.priority, i.subscriberident
+      FROM factimportitem i JOIN factimport f ON f.idfactimport = i.idfactimport
+     WHERE i.approvedsuccess IS NULL
+     ORDER BY i.priority, i.idfactimportitem
+  $$;
+
+CREATE FUNCTION rm_factimport_pkg.SaveApprovedItem(aIdFactImportItem integer, aApprovedSuccess varchar,
+    aSubscriberIdent varchar, aSubscriberName varchar, aSubscriberAddress varchar, aApproved varchar,
+    aCblRequestXml text, aCblResponseXml text, aMessage varchar, aMessageDate timestamp, aNow timestamp)
+  RETURNS integer
+  LANGUAGE sql AS $$
+    UPDATE factimportitem
+       SET approvedsuccess = aApprovedSuccess, cbl_subscriberident = aSubscriberIdent,
+           cbl_subscribername = aSubscriberName, cbl_subscriberaddress = aSubscriberAddress,
+           approved = aApproved, cblrequestxml = aCblRequestXml, cblresponsexml = aCblResponseXml,
+           message = aMessage, messagedate = aMessageDate, dateapproved = aNow
+     WHERE idfactimportitem = aIdFactImportItem;
+    SELECT f.idusercreatedby
+      FROM factimport f JOIN factimportitem i ON i.idfactimport = f.idfactimport
+     WHERE i.idfactimportitem = aIdFactImportItem;
+  $$;
+
+CREATE FUNCTION rm_factimport_pkg.GetFailedItems(aIdFactImport integer, aNow timestamp)
+  RETURNS TABLE (subscriberident varchar, subscribername varchar)
+  LANGUAGE sql AS $$
+    SELECT subscriberident, subscribername FROM factimportitem
+     WHERE idfactimport = aIdFactImport AND approved = 'N'
+     ORDER BY idfactimportitem
+  $$;
+
+CREATE FUNCTION rm_factimport_pkg.ExistAnyWaitingFactImportItems(aIdDocument integer, aNow timestamp)
+  RETURNS varchar
+  LANGUAGE sql AS $$
+    SELECT CASE WHEN EXISTS (SELECT 1 FROM factimportitem i JOIN factimport f ON f.idfactimport = i.idfactimport
+                              WHERE f.iddocument = aIdDocument AND i.approvedsuccess IS NULL)
+                THEN 'Y' ELSE 'N' END
+  $$;
+
+CREATE FUNCTION rm_user_pkg.GetUser(aIdUser integer) RETURNS SETOF rm_user
+  LANGUAGE sql AS $$ SELECT * FROM rm_user WHERE iduser = aIdUser $$;

@@ -1,4 +1,6 @@
 using System.Configuration;
+using System.IO;
+using System.Threading;
 using Npgsql;
 using Xunit;
 
@@ -36,6 +38,32 @@ namespace CBLWinService.Tests
           return lCommand.ExecuteScalar();
         }
       }
+    }
+  }
+
+  public static class TestLog
+  {
+    /// <summary>
+    /// What aFile got after byte aFrom, once it holds aText (or after 30 s).
+    /// </summary>
+    public static string WaitFor(string aFile, long aFrom, string aText)
+    {
+      string lText = string.Empty;
+      for (int i = 0; i < 300 && !lText.Contains(aText); i++)
+      {
+        Thread.Sleep(100);
+        using (FileStream lStream = new FileStream(aFile, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite))
+        {
+          lStream.Seek(aFrom, SeekOrigin.Begin);
+          lText = new StreamReader(lStream).ReadToEnd();
+        }
+      }
+      return lText;
+    }
+
+    public static long Length(string aFile)
+    {
+      return File.Exists(aFile) ? new FileInfo(aFile).Length : 0;
     }
   }
 }
