@@ -109,3 +109,65 @@ CREATE FUNCTION rm_factimport_pkg.ExistAnyWaitingFactImportItems(aIdDocument int
 
 CREATE FUNCTION rm_user_pkg.GetUser(aIdUser integer) RETURNS SETOF rm_user
   LANGUAGE sql AS $$ SELECT * FROM rm_user WHERE iduser = aIdUser $$;
+
+-- Subject validation: a subject waits until SaveSubjectInfo or SaveSubjectWithError has stored the
+-- registry's answer (retcode).
+CREATE TABLE subjectvalidate (
+  idsubjectvalidate  bigint PRIMARY KEY,
+  country            varchar(3) NOT NULL,
+  identnumber        varchar(50) NOT NULL,
+  idauditsubject     bigint NOT NULL,
+  idsnapshot         bigint NOT NULL,
+  idaudit            bigint NOT NULL,
+  idauditold         bigint,
+  loopcnt            integer NOT NULL DEFAULT 0,
+  requestid          bigint,
+  responsedate       timestamp,
+  requestxml         text,
+  retcode            varchar(30),
+  responsexml        text,
+  resultcode_ibl     varchar(30),
+  resultcode_crpdph  varchar(30),
+  resultcode_cribis  varchar(30),
+  resultcode_isir    varchar(30),
+  errlog             text,
+  validatedby        varchar(100)
+);
+
+CREATE FUNCTION rm_factimport_pkg.GetNextItemForSubject()
+  RETURNS TABLE (country varchar, identnumber varchar, idsubjectvalidate bigint, idauditsubject bigint,
+                 idsnapshot bigint, idaudit bigint, idauditold bigint, loopcnt integer)
+  LANGUAGE sql AS $$
+    SELECT country, identnumber, idsubjectvalidate, idauditsubject, idsnapshot, idaudit, idauditold, loopcnt
+      FROM subjectvalidate WHERE retcode IS NULL ORDER BY idsubjectvalidate
+  $$;
+
+CREATE FUNCTION rm_factimport_pkg.SaveSubjectInfo(aIdSubjectValidate bigint, aIdAuditSubject bigint,
+    aIdSnapshot bigint, aIdAudit bigint, aRequestID bigint, aResponseDate timestamp, aRequestXml text,
+    aRetCode varchar, aResponseXml text, aResultCode_IBL varchar, aResultCode_CRPDPH varchar,
+    aResultCode_CRIBIS varchar, aResultCode_ISIR varchar, aErrLog text, aUser varchar)
+  RETURNS integer
+  LANGUAGE sql AS $$
+    UPDATE subjectvalidate
+       SET idauditsubject = aIdAuditSubject, idsnapshot = aIdSnapshot, idaudit = aIdAudit,
+           requestid = aRequestID, responsedate = aResponseDate, requestxml = aRequestXml,
+           retcode = aRetCode, responsexml = aResponseXml, resultcode_ibl = aResultCode_IBL,
+           resultcode_crpdph = aResultCode_CRPDPH, resultcode_cribis = aResultCode_CRIBIS,
+           resultcode_isir = aResultCode_ISIR, errlog = aErrLog, validatedby = aUser
+     WHERE idsubjectvalidate = aIdSubjectValidate;
+    SELECT 1;
+  $$;
+
+CREATE FUNCTION rm_factimport_pkg.SaveSubjectWithError(aIdSubjectValidate bigint, aIdAuditSubject bigint,
+    aIdSnapshot bigint, aIdAudit bigint, aIdAuditOld bigint, aRequestID bigint, aResponseDate timestamp,
+    aRequestXml text, aRetCode varchar, aResponseXml text, aErrLog text, aUser varchar)
+  RETURNS integer
+  LANGUAGE sql AS $$
+    UPDATE subjectvalidate
+       SET idauditsubject = aIdAuditSubject, idsnapshot = aIdSnapshot, idaudit = aIdAudit,
+           idauditold = aIdAuditOld, requestid = aRequestID, responsedate = aResponseDate,
+           requestxml = aRequestXml, retcode = aRetCode, responsexml = aResponseXml,
+           errlog = aErrLog, validatedby = aUser
+     WHERE idsubjectvalidate = aIdSubjectValidate;
+    SELECT 1;
+  $$;
