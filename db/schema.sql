@@ -12,7 +12,7 @@ CREATE TABLE fi_parameter (
 
 INSERT INTO fi_parameter (code, ivalue, svalue) VALUES
   ('FI_DELAY', 5, NULL),
-  ('FI_WSTIMEOUT', 100000, NULL),
+  ('FI_WSTIMEOUT', 100000, NULL),  -- milliseconds, for each registry call
   ('FI_WSADDRESS', NULL, 'http://127.0.0.1:8090/CBLService'),
   ('FI_APPID', NULL, '6f1c2d3e-0000-4000-8000-000000000001'),
   ('FI_REASONID', NULL, '1'),

@@ -41,6 +41,7 @@ namespace CBLWinService
 
             mCBLService = new CBLService();
             mCBLService.Url = aParams.mWSAddress;
+            mCBLService.Timeout = aParams.mWSTimeOut;
 
         }
 

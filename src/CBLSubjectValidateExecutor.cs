@@ -42,6 +42,7 @@ namespace CBLWinService
 
             mCBLService = new CBLService();
             mCBLService.Url = aParams.mWSAddress;
+            mCBLService.Timeout = aParams.mWSTimeOut;
         }
 
         public void Execute()
