@@ -52,21 +52,19 @@ namespace CBLWinService
             mItems = FactImportDb.GetWaitingItems(mConn);
             FactItem fi;
 
-            int rowCond;
-            string c;
-            DataRow drow;
+            int idUserTo;
+            string message;
             int idDoc;
             foreach (DataRow dr in mItems.Rows)
             {
-                drow = dr;
-                fi = new FactItem(drow);
+                fi = new FactItem(dr);
 
 
-                rowCond = 0;
-                c = null;
+                idUserTo = 0;
+                message = null;
                 // Taken from the row rather than the FactItem so the completion check below uses
                 // the same document id the query returned.
-                idDoc = Convert.ToInt32(drow["IDDOCUMENT"].ToString());
+                idDoc = Convert.ToInt32(dr["IDDOCUMENT"].ToString());
 
                 // An empty ident cannot be looked up, so such items skip the service call and go
                 // to the else branch.
@@ -84,11 +82,11 @@ namespace CBLWinService
                         pi.UserPass = mParams.mCBLPassword;
 
                         XmlDocument xmlRequest = new XmlDocument();
-                        XmlElement el = xmlRequest.CreateElement("InputData");
-                        xmlRequest.AppendChild(el);
-                        XmlElement element1 = xmlRequest.CreateElement("RegistrationNumber");
-                        element1.InnerText = fi.mSubscriberIdent;
-                        el.AppendChild(element1);
+                        XmlElement inputData = xmlRequest.CreateElement("InputData");
+                        xmlRequest.AppendChild(inputData);
+                        XmlElement registrationNumber = xmlRequest.CreateElement("RegistrationNumber");
+                        registrationNumber.InnerText = fi.mSubscriberIdent;
+                        inputData.AppendChild(registrationNumber);
 
                         pi.InputData = xmlRequest;
 
@@ -99,27 +97,27 @@ namespace CBLWinService
                         CBLProcessResult res = mCBLService.Process(pi);
 
                         XmlDocument xmlDocRes = new XmlDocument();
-                        // c records the last step reached; on an exception the step marker plus
-                        // the message is saved as the item's status text.
-                        c = "A-";
+                        // message holds the last step reached; on an exception the step marker plus
+                        // the error text is saved as the item's status text.
+                        message = "A-";
                         xmlDocRes.LoadXml(res.ResultData.OuterXml);
                         fi.mResponseXml = xmlDocRes.OuterXml;
 
 
-                        c = "B-";
+                        message = "B-";
                         // A missing Response node or child element gives a null node and a
                         // NullReferenceException, which the catch records with the step marker
                         // reached.
                         XmlNode node = res.ResultData.SelectSingleNode("ALBERTINAData/ALBERTINA/Response");
 
-                        c = "1-";
+                        message = "1-";
                         string findResult = node.SelectSingleNode("findResult").InnerText;
-                        c = "2-";
+                        message = "2-";
                         // Only findResult "1" counts as found; any other value still counts as a
                         // successful contact, with the item left unapproved.
                         if (findResult == "1")
                         {
-                            c = "3-";
+                            message = "3-";
                             // Throws when the returned registration number differs from the one
                             // sent, so a mismatched answer is saved as a failed contact. Address
                             // format example: "Main 5, 11000 Prague".
@@ -130,17 +128,17 @@ namespace CBLWinService
                                         + node.SelectSingleNode("Zip").InnerText
                                         + " "
                                         + node.SelectSingleNode("City").InnerText);
-                            c = "4-";
+                            message = "4-";
                         }
 
                         // Set only after every step succeeded; any exception above leaves it
                         // false.
                         fi.mSuccesCBLContact = true;
-                        c = "OK";
+                        message = "OK";
                     }
                     catch (Exception ex)
                     {
-                        c = c + ex.Message;
+                        message = message + ex.Message;
 
                         if (mLogging) mLog.Write(ex.Message);
                     }
@@ -151,21 +149,21 @@ namespace CBLWinService
                     fi.mRequestXml = "NONE";
                     fi.mResponseXml = "NONE";
                     fi.mSuccesCBLContact = true;
-                    c = "Subscriber without ident number can not be approved!";
+                    message = "Subscriber without ident number can not be approved!";
                 }
 
 
                 // The return value is used as the id of the user to notify; 0 means nobody is
                 // notified.
-                rowCond = FactImportDb.SaveApprovedItem(mConn, fi.mIdFactImportItem, fi.mSuccesCBLContact,
+                idUserTo = FactImportDb.SaveApprovedItem(mConn, fi.mIdFactImportItem, fi.mSuccesCBLContact,
                     fi.mSubscriberIdent, fi.mSubscriberName, fi.mSubscriberAddress,
-                    fi.mApprovedInCBL, fi.mRequestXml, fi.mResponseXml, c, DateTime.Now);
+                    fi.mApprovedInCBL, fi.mRequestXml, fi.mResponseXml, message, DateTime.Now);
 
                 // The e-mail goes out only after the last waiting item of the document is saved,
                 // so each finished document triggers one message.
-                if (rowCond != 0 && !FactImportDb.ExistAnyWaitingFactImportItems(mConn, idDoc))
+                if (idUserTo != 0 && !FactImportDb.ExistAnyWaitingFactImportItems(mConn, idDoc))
                 {
-                    SendEmail(rowCond, fi.mIdFactImport);
+                    SendEmail(idUserTo, fi.mIdFactImport);
                 }
             }
 
