@@ -48,17 +48,15 @@ namespace CBLWinService
         public void Execute()
         {
             mItems = FactImportDb.GetWaitingSubjects(mConn);
-            SubjectItem fi;
+            SubjectItem si;
 
-            string c;
+            string step;
             bool fValid;
-            DataRow drow;
             int iCnt;
             if (mLogging) mLog.Write("CBLSubjectValidateExecutor - GetWaitingSubjects : " + mItems.Rows.Count.ToString() + " records");
             foreach (DataRow dr in mItems.Rows)
             {
-                drow = dr;
-                fi = new SubjectItem(drow, mLog);
+                si = new SubjectItem(dr, mLog);
 
                 iCnt = 0;
 
@@ -66,9 +64,9 @@ namespace CBLWinService
                 // an error.
                 while (iCnt < mParams.mSubjCycleCnt)
                 {
-                    c = null;
+                    step = null;
                     fValid = false;
-                    if (mLogging) mLog.Write("CBLSubjectValidateExecutor - Validate IDSUBJECTVALIDATE = " + fi.mIdSubjectValidate.ToString() +
+                    if (mLogging) mLog.Write("CBLSubjectValidateExecutor - Validate IDSUBJECTVALIDATE = " + si.mIdSubjectValidate.ToString() +
                                              " cnt = " + iCnt.ToString());
 
                     try
@@ -81,81 +79,81 @@ namespace CBLWinService
                         pi.UserName = mParams.mCBLUserName;
                         pi.UserPass = mParams.mCBLPassword;
 
-                        c = "A - ";
+                        step = "A - ";
                         XmlDocument xmlRequest = new XmlDocument();
-                        XmlElement el = xmlRequest.CreateElement("InputData");
-                        xmlRequest.AppendChild(el);
-                        XmlElement element1 = xmlRequest.CreateElement("CountryOfRegistration");
-                        element1.InnerText = fi.mCountryReg;
-                        el.AppendChild(element1);
-                        XmlElement element2 = xmlRequest.CreateElement("RegistrationNumber");
-                        element2.InnerText = fi.mSubscriberIdent;
-                        el.AppendChild(element2);
+                        XmlElement inputData = xmlRequest.CreateElement("InputData");
+                        xmlRequest.AppendChild(inputData);
+                        XmlElement countryOfRegistration = xmlRequest.CreateElement("CountryOfRegistration");
+                        countryOfRegistration.InnerText = si.mCountryReg;
+                        inputData.AppendChild(countryOfRegistration);
+                        XmlElement registrationNumber = xmlRequest.CreateElement("RegistrationNumber");
+                        registrationNumber.InnerText = si.mSubscriberIdent;
+                        inputData.AppendChild(registrationNumber);
 
-                        c = "B - ";
+                        step = "B - ";
                         pi.InputData = xmlRequest;
 
-                        fi.mRequestXml = xmlRequest.OuterXml;
+                        si.mRequestXml = xmlRequest.OuterXml;
                         // Preset so that a call that throws, or a response without a Status, never
                         // leaves the return code from the previous attempt.
-                        fi.mRetCode = "No_Response";
+                        si.mRetCode = "No_Response";
 
-                        c = "C - ";
+                        step = "C - ";
                         if (mLogging) mLog.Write("CBLSubjectValidateExecutor - Call service" + xmlRequest.OuterXml);
                         CBLProcessResult res = mCBLService.Process(pi);
-                        c = "D - ";
+                        step = "D - ";
                         if (mLogging) mLog.Write("CBLSubjectValidateExecutor - CBLProcessResult : Status=" + res.Status.ToString() +
                                                                                                  " Err=" + (res.Err == null ? "" : res.Err.Message));
-                        fi.mRequestID = res.RequestID;
+                        si.mRequestID = res.RequestID;
 
                         // A missing Result or RequestDate element throws NullReferenceException,
                         // which counts as a failed attempt and triggers a retry.
                         XmlNode node = res.ResultData.SelectSingleNode("Result");
-                        fi.mRequestDate = node.SelectSingleNode("RequestDate").InnerText;
-                        fi.mResponseDate =DateTime.Now.ToShortDateString();
+                        si.mRequestDate = node.SelectSingleNode("RequestDate").InnerText;
+                        si.mResponseDate =DateTime.Now.ToShortDateString();
 
                         XmlDocument xmlDocRes = new XmlDocument();
                         xmlDocRes.LoadXml(res.ResultData.OuterXml);
-                        fi.mResponseXml = xmlDocRes.OuterXml;
+                        si.mResponseXml = xmlDocRes.OuterXml;
 
-                         c = "E - ";
+                         step = "E - ";
                          // An empty Status leaves fValid false, so the attempt is repeated
                          // although the service answered.
                          if (!string.IsNullOrEmpty(node.SelectSingleNode("Status").InnerText))  {
-                            c = "F - ";
-                            fi.mIdStatus = Convert.ToInt64(node.SelectSingleNode("Status").InnerText);
+                            step = "F - ";
+                            si.mIdStatus = Convert.ToInt64(node.SelectSingleNode("Status").InnerText);
                             // Only status 1 is accepted; any other status is recorded as an error
                             // and retried. res.Err is assumed set here, otherwise the catch
                             // handles the null.
-                            if (fi.mIdStatus == 1) {
-                                c = "G - ";
+                            if (si.mIdStatus == 1) {
+                                step = "G - ";
                                 if (!string.IsNullOrEmpty(node.SelectSingleNode("Result").InnerText))   {
-                                    fi.mRetCode = fi.GetResultCode(Convert.ToInt64(node.SelectSingleNode("Result").InnerText), false);
-                                    c = "H - ";
+                                    si.mRetCode = si.GetResultCode(Convert.ToInt64(node.SelectSingleNode("Result").InnerText), false);
+                                    step = "H - ";
                                     // Each partial result is optional; missing ones keep the
                                     // NoCheck default set by SubjectItem.
-                                    if (node.SelectSingleNode("IBLResult") != null) fi.mResultCode["IBL"] = fi.GetResultCode(Convert.ToInt64(node.SelectSingleNode("IBLResult").InnerText), true);
-                                    if (node.SelectSingleNode("CRPDPHStatusResult") != null) fi.mResultCode["CRPDPH"] = fi.GetResultCode(Convert.ToInt64(node.SelectSingleNode("CRPDPHStatusResult").InnerText), true);
-                                    if (node.SelectSingleNode("CRIBISResult") != null) fi.mResultCode["CRIBIS"] = fi.GetResultCode(Convert.ToInt64(node.SelectSingleNode("CRIBISResult").InnerText), true);
-                                    if (node.SelectSingleNode("IRResult") != null) fi.mResultCode["ISIR"] = fi.GetResultCode(Convert.ToInt64(node.SelectSingleNode("IRResult").InnerText), true);
+                                    if (node.SelectSingleNode("IBLResult") != null) si.mResultCode["IBL"] = si.GetResultCode(Convert.ToInt64(node.SelectSingleNode("IBLResult").InnerText), true);
+                                    if (node.SelectSingleNode("CRPDPHStatusResult") != null) si.mResultCode["CRPDPH"] = si.GetResultCode(Convert.ToInt64(node.SelectSingleNode("CRPDPHStatusResult").InnerText), true);
+                                    if (node.SelectSingleNode("CRIBISResult") != null) si.mResultCode["CRIBIS"] = si.GetResultCode(Convert.ToInt64(node.SelectSingleNode("CRIBISResult").InnerText), true);
+                                    if (node.SelectSingleNode("IRResult") != null) si.mResultCode["ISIR"] = si.GetResultCode(Convert.ToInt64(node.SelectSingleNode("IRResult").InnerText), true);
                                 }
 
-                                c = "I - ";
+                                step = "I - ";
                                 fValid = true;
                             } else {
-                                fi.mRetCode = "ISOR_Error";
-                                fi.mErrLog = res.Err.Message;
+                                si.mRetCode = "ISOR_Error";
+                                si.mErrLog = res.Err.Message;
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        c = c + ex.Message;
-                        fi.mRetCode = "CBL_Error";
-                        fi.mResponseDate = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
-                        fi.mErrLog = ex.Message;
+                        step = step + ex.Message;
+                        si.mRetCode = "CBL_Error";
+                        si.mResponseDate = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
+                        si.mErrLog = ex.Message;
 
-                        mLog.Write("CBLSubjectValidateExecutor - Error : " + c);
+                        mLog.Write("CBLSubjectValidateExecutor - Error : " + step);
                     }
 
                     // A failure while saving is only logged; the loop still stops, so the subject
@@ -164,7 +162,7 @@ namespace CBLWinService
                         try
                         {
                             if (mLogging) mLog.Write("CBLSubjectValidateExecutor - SaveSubject");
-                            FactImportDb.SaveSubject(mConn, fi, "CBLSubjectValidateExecutor");
+                            FactImportDb.SaveSubject(mConn, si, "CBLSubjectValidateExecutor");
                         }
                         catch (Exception ex)
                         {
@@ -186,7 +184,7 @@ namespace CBLWinService
                     try
                     {
                         if (mLogging) mLog.Write("CBLSubjectValidateExecutor - SaveSubjectWithError");
-                        FactImportDb.SaveSubjectWithError(mConn, fi, "CBLSubjectValidateExecutor");
+                        FactImportDb.SaveSubjectWithError(mConn, si, "CBLSubjectValidateExecutor");
                     }
                     catch (Exception ex)
                     {
