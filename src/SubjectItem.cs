@@ -116,9 +116,9 @@ namespace CBLWinService
         /// The four partial results start as NoCheck, so a response that omits one still saves a
         /// defined value.
         /// </summary>
-        public SubjectItem(DataRow aRow, Logger mLog)
+        public SubjectItem(DataRow aRow, Logger aLog)
         {
-            string c;
+            string column;
 
             Dictionary<string, string> r = new Dictionary<string, string>();
             r.Add("IBL", "CBL_Result_NoCheck");
@@ -128,26 +128,26 @@ namespace CBLWinService
 
             mResultCode = r;
 
-            // c names the column being read, so the log shows which column failed to convert.
-            c = "COUNTRY";
+            // column names the column being read, so the log shows which column failed to convert.
+            column = "COUNTRY";
 
             try  {
                 mCountryReg = aRow["COUNTRY"].ToString();
-                c = "IDENTNUMBER";
+                column = "IDENTNUMBER";
                 mSubscriberIdent = aRow["IDENTNUMBER"].ToString();
-                c = "IDSUBJECTVALIDATE";
+                column = "IDSUBJECTVALIDATE";
                 mIdSubjectValidate = Convert.ToInt64(aRow["IDSUBJECTVALIDATE"].ToString());
-                c = "IDAUDITSUBJECT";
+                column = "IDAUDITSUBJECT";
                 mIdAuditSubject = Convert.ToInt64(aRow["IDAUDITSUBJECT"].ToString());
-                c = "IDSNAPSHOT";
+                column = "IDSNAPSHOT";
                 mIdSnapshot = Convert.ToInt64(aRow["IDSNAPSHOT"].ToString());
-                c = "IDAUDIT";
+                column = "IDAUDIT";
                 mIdAudit = Convert.ToInt64(aRow["IDAUDIT"].ToString());
-                c = "IDAUDITOLD";
+                column = "IDAUDITOLD";
                 // IDAUDITOLD is the only nullable column; DBNull maps to null instead of failing
                 // the conversion.
                 if (aRow["IDAUDITOLD"] != DBNull.Value) mIdAuditOld = Convert.ToInt64(aRow["IDAUDITOLD"].ToString()); else mIdAuditOld = null;
-                c = "LOOPCNT";
+                column = "LOOPCNT";
                 mCnt = Convert.ToInt64(aRow["LOOPCNT"].ToString());
                 // The "NONE" markers stay when the request is never built, for example if the
                 // parameter Guids fail to parse.
@@ -155,7 +155,7 @@ namespace CBLWinService
                 mResponseXml = "NONE";
             }
             catch (Exception ex) {
-                mLog.Write("CBLSubjectValidateExecutor - SubjectItem  " + c + " - " + ex.Message);
+                aLog.Write("CBLSubjectValidateExecutor - SubjectItem  " + column + " - " + ex.Message);
                 // The new exception carries no inner exception; the details exist only in the log
                 // line above. It is not caught in Execute, so one bad row ends the whole run.
                 throw new Exception("CBLSubjectValidateExecutor - SubjectItem CBLError");
