@@ -50,7 +50,7 @@ namespace CBLWinService
             mPriority = Convert.ToInt32(aRow["PRIORITY"].ToString());
             // The ident is kept as read, so a DBNull column becomes an empty string, which Execute
             // treats as "no ident".
-            mSubscriberIdent = Convert.ToString(aRow["SUBSCRIBERIDENT"].ToString());
+            mSubscriberIdent = aRow["SUBSCRIBERIDENT"].ToString();
             mSubscriberName = string.Empty;
             mSubscriberAddress = string.Empty;
             mRequestXml = string.Empty;

@@ -75,7 +75,7 @@ namespace CBLWinService
 
             dr = dt.Select("CODE = 'FI_LOGGING'")[0];
             // Only an exact "Y" enables logging; "y", "YES" or null all disable it.
-            mLogging = Convert.ToString(dr["SVALUE"]) == "Y" ? true : false ;
+            mLogging = Convert.ToString(dr["SVALUE"]) == "Y";
         }
 
     }

@@ -75,7 +75,7 @@ namespace CBLWinService
             dr = dt.Select("CODE = 'FI_SUBJLOGGING'")[0];
             // Only an exact "Y" turns this on, though CBLSubjectValidateExecutor overrides it
             // anyway.
-            mSubjLogging = Convert.ToString(dr["SVALUE"]) == "Y" ? true : false;
+            mSubjLogging = Convert.ToString(dr["SVALUE"]) == "Y";
 
             dr = dt.Select("CODE = 'FI_MAXSUBJ'")[0];
             // Number of attempts per subject, read from IVALUE; 0 or less means no attempts.
