@@ -288,6 +288,8 @@ namespace CBLWinService
       {
         lCommand = new OracleCommand("RM_FactImport_pkg.SaveSubjectInfo", aConn);
         lCommand.CommandType = CommandType.StoredProcedure;
+        // As in SaveApprovedItem, the return value goes first: parameters are bound by position.
+        lCommand.Parameters.Add("aRetValue", OracleDbType.Int32, ParameterDirection.ReturnValue);
         lCommand.Parameters.Add("aIdSubjectValidate", OracleDbType.Int64, aItem.mIdSubjectValidate, ParameterDirection.Input);
         lCommand.Parameters.Add("aIdAuditSubject", OracleDbType.Int64, aItem.mIdAuditSubject, ParameterDirection.Input);
         lCommand.Parameters.Add("aIdSnapshot", OracleDbType.Int64, aItem.mIdSnapshot, ParameterDirection.Input);
@@ -307,9 +309,6 @@ namespace CBLWinService
         lCommand.Parameters.Add("aResultCode_ISIR", OracleDbType.Varchar2, aItem.mResultCode["ISIR"], ParameterDirection.Input);
         lCommand.Parameters.Add("aErrLog", OracleDbType.Clob, aItem.mErrLog, ParameterDirection.Input);
         lCommand.Parameters.Add("aUser", OracleDbType.Varchar2, aUser, ParameterDirection.Input);
-        // Unlike in SaveApprovedItem, the return value is added last here, so it is not in the
-        // first position.
-        lCommand.Parameters.Add("aRetValue", OracleDbType.Int32, ParameterDirection.ReturnValue);
         lCommand.ExecuteNonQuery();
         return Convert.ToInt32(lCommand.Parameters["aRetValue"].Value.ToString()) == 1;
       }
@@ -331,6 +330,7 @@ namespace CBLWinService
       {
         lCommand = new OracleCommand("RM_FactImport_pkg.SaveSubjectWithError", aConn);
         lCommand.CommandType = CommandType.StoredProcedure;
+        lCommand.Parameters.Add("aRetValue", OracleDbType.Int32, ParameterDirection.ReturnValue);
         lCommand.Parameters.Add("aIdSubjectValidate", OracleDbType.Int64, aItem.mIdSubjectValidate, ParameterDirection.Input);
         lCommand.Parameters.Add("aIdAuditSubject", OracleDbType.Int64, aItem.mIdAuditSubject, ParameterDirection.Input);
         lCommand.Parameters.Add("aIdSnapshot", OracleDbType.Int64, aItem.mIdSnapshot, ParameterDirection.Input);
@@ -343,7 +343,6 @@ namespace CBLWinService
         lCommand.Parameters.Add("aResponseXml", OracleDbType.Clob, aItem.mResponseXml, ParameterDirection.Input);
         lCommand.Parameters.Add("aErrLog", OracleDbType.Clob, aItem.mErrLog, ParameterDirection.Input);
         lCommand.Parameters.Add("aUser", OracleDbType.Varchar2, aUser, ParameterDirection.Input);
-        lCommand.Parameters.Add("aRetValue", OracleDbType.Int32, ParameterDirection.ReturnValue);
         lCommand.ExecuteNonQuery();
         return Convert.ToInt32(lCommand.Parameters["aRetValue"].Value.ToString()) == 1;
       }

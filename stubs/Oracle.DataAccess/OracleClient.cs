@@ -1,10 +1,12 @@
 // Stand-in for Oracle's client library (Oracle.DataAccess.Client), which is not to be had here.
 // Each call is handed on to PostgreSQL through Npgsql: a stored-procedure command "PKG.Name" calls
-// the function pkg.name with the Input parameters in the order that they were added.
+// the function pkg.name with the Input parameters in the order that they were added; a call for a
+// result binds it to the first parameter, as Oracle's library binds by position.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 using Npgsql;
 using NpgsqlTypes;
@@ -90,35 +92,33 @@ namespace Oracle.DataAccess.Client
     public OracleParameterCollection Parameters { get; private set; }
 
     /// <summary>
-    /// Calls the function; its result goes to the ReturnValue parameter, an OracleDecimal for a
-    /// number as Oracle's library gives it.
+    /// Calls the function. Parameters are bound by position, as Oracle's library binds them by
+    /// default: the first takes the function's result (an OracleDecimal for a number), the rest are
+    /// its arguments.
     /// </summary>
     public int ExecuteNonQuery()
     {
       object lResult;
-      using (NpgsqlCommand lCommand = Build("SELECT "))
+      using (NpgsqlCommand lCommand = Build("SELECT ", 1))
         lResult = lCommand.ExecuteScalar();
-      foreach (OracleParameter p in Parameters)
-      {
-        if (p.Direction != ParameterDirection.ReturnValue)
-          continue;
-        if (p.OracleDbType == OracleDbType.Int32 || p.OracleDbType == OracleDbType.Int64)
-          p.Value = lResult is DBNull ? OracleDecimal.Null : new OracleDecimal(Convert.ToDecimal(lResult));
-        else
-          p.Value = lResult;
-      }
+      OracleParameter p = Parameters.First();
+      if (p.OracleDbType == OracleDbType.Int32 || p.OracleDbType == OracleDbType.Int64)
+        p.Value = lResult is DBNull ? OracleDecimal.Null : new OracleDecimal(Convert.ToDecimal(lResult));
+      else
+        p.Value = lResult;
       return -1;
     }
 
     /// <summary>
-    /// aPrefix + "PKG.Name(@p0, @p1, ...)": PostgreSQL folds the unquoted name to pkg.name.
+    /// aPrefix + "PKG.Name(@p0, @p1, ...)" with the Input parameters from position aFirst on:
+    /// PostgreSQL folds the unquoted name to pkg.name.
     /// </summary>
-    internal NpgsqlCommand Build(string aPrefix)
+    internal NpgsqlCommand Build(string aPrefix, int aFirst)
     {
       NpgsqlCommand lCommand = new NpgsqlCommand();
       lCommand.Connection = mConnection.mConnection;
       List<string> lNames = new List<string>();
-      foreach (OracleParameter p in Parameters)
+      foreach (OracleParameter p in Parameters.Skip(aFirst))
       {
         if (p.Direction != ParameterDirection.Input)
           continue;
@@ -161,7 +161,7 @@ namespace Oracle.DataAccess.Client
     /// </summary>
     public int Fill(DataTable aTable)
     {
-      using (NpgsqlCommand lCommand = mCommand.Build("SELECT * FROM "))
+      using (NpgsqlCommand lCommand = mCommand.Build("SELECT * FROM ", 0))
       using (NpgsqlDataReader lReader = lCommand.ExecuteReader())
       {
         for (int i = 0; i < lReader.FieldCount; i++)
