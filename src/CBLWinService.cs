@@ -91,8 +91,8 @@ namespace CBLWinService
     #region Overriden
 
     /// <summary>
-    /// Settings are read on every start. Any exception here is logged and not rethrown, so OnStart
-    /// returns normally even when the worker threads were never started.
+    /// Settings are read on every start. Any exception here is logged and rethrown, so the start
+    /// fails rather than reporting a running service with no worker threads.
     /// </summary>
     protected override void OnStart(string[] aArgs)
     {
@@ -138,6 +138,7 @@ namespace CBLWinService
       {
         mLog.Write("ERROR " + e.Message);
         mLog.Write(e.ToString());
+        throw;
       }
     }
 

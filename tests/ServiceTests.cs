@@ -28,5 +28,27 @@ namespace CBLWinService.Tests
       Assert.DoesNotContain("ERROR", lText);
       Assert.Contains("--- Stop of Sevice ---", lText);
     }
+
+    [Fact]
+    public void StartFailsWhenTheDatabaseCannotBeReached()
+    {
+      // The built service, with nothing listening at its database's port.
+      string lDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+      foreach (string lFile in Directory.GetFiles(Path.GetDirectoryName(typeof(CBLWinService).Assembly.Location)))
+        File.Copy(lFile, Path.Combine(lDir, Path.GetFileName(lFile)));
+      string lExe = Path.Combine(lDir, "CBLWinService.exe");
+      Configuration lConfig = ConfigurationManager.OpenExeConfiguration(lExe);
+      lConfig.AppSettings.Settings["ConnString"].Value = TestDb.ConnString.Replace("Port=5432", "Port=1");
+      lConfig.Save();
+
+      Process lService = Process.Start(new ProcessStartInfo("mono-service", "--no-daemon -l:" + lDir + "/lock " + lExe) { UseShellExecute = false });
+      bool lExited = lService.WaitForExit(30000);
+      if (!lExited)
+        lService.Kill();
+      Directory.Delete(lDir, true);
+
+      Assert.True(lExited);
+      Assert.NotEqual(0, lService.ExitCode);
+    }
   }
 }
