@@ -109,9 +109,9 @@ namespace CBLWinService
         if ((connString == string.Empty) || (connString == null))
           throw new Exception("Connection string must be specified in configuration file.");
         Db lDb = new Db(connString);
-        // This connection is used only to read the initial delay. It is not closed here, and lDb
-        // goes out of scope with it still open.
+        // This connection is used only to read the initial delay, and is closed once it is read.
         Params lParams = new Params(lDb.GetConnection());
+        lDb.Dispose();
 
         // mWinServiceDelay is in seconds. For example, 30 gives a 30 second wait before the first
         // pass of each thread.
