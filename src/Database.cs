@@ -45,15 +45,16 @@ namespace CBLWinService
     }
 
     /// <summary>
-    /// Opens the connection on the first call only. Later calls return the same open connection, so
-    /// callers share one session until Close.
+    /// Opens the connection on the first call that succeeds. Later calls return the same open
+    /// connection, so callers share one session until Close.
     /// </summary>
     public OracleConnection GetConnection()
     {
       if (mConnection == null)
       {
-        mConnection = new OracleConnection(mConnString);
-        mConnection.Open();
+        OracleConnection lConnection = new OracleConnection(mConnString);
+        lConnection.Open();
+        mConnection = lConnection;
       }
 
       return mConnection;
